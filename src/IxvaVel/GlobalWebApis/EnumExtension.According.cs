@@ -1,0 +1,6 @@
+namespace IxvaVel.GlobalWebApis;
+
+public interface IMetadataTypeService
+{
+    Type? GetEnumType(string enumTypeName);
+}
