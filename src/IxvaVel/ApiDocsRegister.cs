@@ -1,4 +1,3 @@
-using AgileLabs.AppRegisters;
 using AgileLabs.Infrastructure;
 using AgileLabs.WebApp.Hosting;
 using Asp.Versioning.ApiExplorer;

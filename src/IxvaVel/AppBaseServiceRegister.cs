@@ -1,5 +1,4 @@
 using AgileLabs;
-using AgileLabs.AppRegisters;
 using AgileLabs.AspNet.WebApis.Filters;
 using AgileLabs.Diagnostics;
 using AgileLabs.Infrastructure;
@@ -13,6 +12,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Selriren.Cms.FileStoreage.AliyunOss;
+using IxvaVel.ApiDocs;
 using IxvaVel.AspNet.ModelBinders;
 using IxvaVel.Authentications;
 using IxvaVel.EfCore;
@@ -33,10 +33,6 @@ namespace IxvaVel
 
         public RequestPiplineCollection Configure( RequestPiplineCollection piplineActions, AppBuildContext buildContext)
         {
-            piplineActions.Register("ApiDocs-Swagger", RequestPiplineStage.BeforeRegular, (app) =>
-            {
-                app.ConfigureApiDocs(buildContext);
-            }, 100);
             // The order inside this stage matters: authentication must set the user before
             // authorization checks it, and the commit middleware comes last so it wraps everything
             // after it.
@@ -86,8 +82,6 @@ namespace IxvaVel
             services.AddFluentValidationClientsideAdapters();
             services.AddValidatorsFromAssemblies(typeFinder.GetAssemblies());
             services.ConfigureSecurityServices();
-            services.ConfigureApiDocs();
-            services.ConfigureServiceBusServices(buildContext);
             services.RegisterIxvaVelInfraSystem(buildContext);
         }
     }

@@ -14,7 +14,6 @@ namespace IxvaVel.Authentications
     using Newtonsoft.Json.Linq;
     using IxvaVel.Authentications;
     using IxvaVel.Caching;
-    using IxvaVel.Helpers;
 
     public static class ApplicationBuilderExtensions
     {

@@ -58,7 +58,7 @@ namespace IxvaVel.DbUtils
                 throw new System.InvalidOperationException("Db connectonString 不能为空");
             }
             DbConnectionStringBuilder conStrBuilder;
-            if (providerType == InfraRdsType.Postgresql)
+            if (providerType == InfraRdsType.PostgreSql)
             {
                 conStrBuilder = new Npgsql.NpgsqlConnectionStringBuilder(PopulateRuntimeParameters(connectionString));
             }

@@ -1,7 +1,9 @@
 using AgileLabs;
 using AgileLabs.WebApp.Hosting;
 using MeldeZo.Central.ServiceHost.MessageConsumers.CommandConsumers;
+using MeldeZo.Central.ServiceHost.MessageConsumers.ErrorMessageConsumers;
 using MeldeZo.Central.ServiceHost.MessageConsumers.EventConsumers;
+using MeldeZo.Central.ServiceHost.MessageConsumers.ScheduleTasks;
 
 namespace MeldeZo.Central.ServiceHost.MessageConsumers;
 
@@ -16,11 +18,14 @@ public class SubSystemConsumerServiceRegister : IServiceRegister
         services.AddTransient<CommandConsumerProcessor>();
 
         // Handler managers and the command processor are registered in every environment, but the
-        // two queue consumers are hosted only in production.
+        // queue consumers and the schedule tasks are hosted only in production.
         if (!buildContext.HostEnvironment.IsProduction())
             return;
 
         services.AddHostedService<SubSystemCommandConsumer>();
         services.AddHostedService<SubSystemEventConsumer>();
+        services.AddHostedService<ErrorMessageConsumer>();
+        services.AddHostedService<ConsumerErrorMessageQueueTask>();
+        services.AddHostedService<ConsumerErrorMessageRetryTask>();
     }
 }

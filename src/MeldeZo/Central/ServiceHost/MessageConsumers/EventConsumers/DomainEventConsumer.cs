@@ -16,7 +16,6 @@ using IxvaVel;
 using IxvaVel.Buses;
 using AgileLabs.WorkContexts.Extensions;
 using AgileLabs.AspNet.WebApis.Exceptions;
-using IxvaVel.AgileExtensions;
 
 namespace MeldeZo.Central.ServiceHost.MessageConsumers.EventConsumers;
 

@@ -1,0 +1,6 @@
+namespace IxvaVel.Buses.Commands;
+
+public interface ICommand
+{
+    Guid CommandId { get; }
+}

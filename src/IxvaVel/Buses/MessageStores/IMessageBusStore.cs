@@ -1,0 +1,10 @@
+using IxvaVel.Buses.Models;
+
+namespace IxvaVel.Buses.MessageStores;
+
+public interface IMessageBusStore
+{
+    Task AddMessageHandlerResult(MessageHandlerResult messageHandlerResult);
+
+    Task CreateErrorMessage(ConsumerErrorMessage consumerErrorMessage);
+}

@@ -1,0 +1,7 @@
+namespace IxvaVel.Buses.Models;
+
+public enum MessageTypeEnum
+{
+    Command = 1,
+    Event = 2
+}

@@ -1,0 +1,5 @@
+namespace IxvaVel.Buses;
+
+public class RabbitMqBus : IBus
+{
+}

@@ -1,0 +1,7 @@
+using AgileLabs.MessageQueue.RabbitMq;
+
+namespace IxvaVel.Buses.Settings;
+
+public class ErrorMessageConnectionSetting : ConnectionSetting
+{
+}

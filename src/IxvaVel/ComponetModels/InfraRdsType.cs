@@ -1,0 +1,7 @@
+namespace IxvaVel.ComponetModels;
+
+public enum InfraRdsType
+{
+    PostgreSql = 1,
+    MySql = 2
+}

@@ -1,0 +1,2 @@
+// The framework's start finds this host's registers and runs them.
+AgileLabs.WebApp.AgileLabsWebApp.Build(args).Run();
