@@ -20,7 +20,7 @@ namespace AgileLabs.AspNet.WebApis.Filters
             if (context.Result is ObjectResult result && result.Value is not EnvelopMessage<object>)
             {
                 var tid = context.HttpContext.RequestServices.GetRequiredService<IRequestSession>().Tid;
-                context.Result = new ObjectResult(new EnvelopMessage<object>(result.Value!) { Tid = tid });
+                context.Result = new ObjectResult(new EnvelopMessage<object>(result.Value!) { Tid = tid }) { StatusCode = result.StatusCode };
             }
         }
     }
