@@ -133,11 +133,12 @@ public class ProductionHost : HostFixture
         await base.InitializeAsync();
         var factory = new ConnectionFactory { Uri = new Uri(Configuration["MessageQueueSettings:DefaultMqHost"]!) };
         await using var connection = await factory.CreateConnectionAsync();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         foreach (var queue in new[] { "commands_center", "events_center", "error_message" })
         {
             for (var consumers = 0u; consumers == 0;)
             {
-                await Task.Delay(200);
+                await Task.Delay(200, timeout.Token);
                 await using var channel = await connection.CreateChannelAsync();
                 consumers = await channel.QueueDeclarePassiveAsync(queue).ContinueWith(declare => declare.IsCompletedSuccessfully ? declare.Result.ConsumerCount : 0);
             }
