@@ -41,7 +41,7 @@ namespace AgileLabs.TypeFinders
                 try
                 {
                     var assembly = Assembly.LoadFrom(file);
-                    if (assembly != framework && assembly.GetReferencedAssemblies().Any(name => name.Name == framework.GetName().Name))
+                    if (assembly.GetReferencedAssemblies().Any(name => name.Name == framework.GetName().Name))
                     {
                         assemblies.Add(assembly);
                     }

@@ -24,7 +24,6 @@ namespace AgileLabs.MessageQueue.RabbitMq
         private readonly IServiceProvider _serviceProvider;
         private readonly ushort _prefetchCount;
         private IConnection? _connection;
-        private IChannel? _channel;
 
         protected AgileLabsMessageConsumer(ConnectionSetting connectionSetting, ILogger logger, IHostApplicationLifetime hostApplicationLifetime, IServiceProvider serviceProvider, ushort prefetchCount)
         {
@@ -46,7 +45,7 @@ namespace AgileLabs.MessageQueue.RabbitMq
         {
             var factory = new ConnectionFactory { Uri = _connectionSetting.Uri!, ClientProvidedName = _connectionSetting.AppId };
             _connection = await factory.CreateConnectionAsync(stoppingToken);
-            var channel = _channel = await _connection.CreateChannelAsync(cancellationToken: stoppingToken);
+            var channel = await _connection.CreateChannelAsync(cancellationToken: stoppingToken);
             await channel.BasicQosAsync(0, _prefetchCount, false, stoppingToken);
             await channel.ExchangeDeclareAsync(_connectionSetting.Exchange, ExchangeType.Topic, durable: true, cancellationToken: stoppingToken);
             await channel.ExchangeDeclareAsync(ErrorExchange, ExchangeType.Topic, durable: true, cancellationToken: stoppingToken);
