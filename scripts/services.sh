@@ -16,7 +16,12 @@ fi
 
 # PostgreSQL: the newest cluster, a login role and the database named in ConnectionStrings:Default.
 version=$(ls /etc/postgresql | sort -V | tail -n 1)
-pg_ctlcluster "$version" main status >/dev/null || pg_ctlcluster "$version" main start
+# Whether it runs is asked of the server itself: a machine that was stopped keeps the pid and lock
+# files of its killed server, and the pid in them may now name another process.
+if ! pg_isready -q; then
+    rm -f "/var/lib/postgresql/$version/main/postmaster.pid" /var/run/postgresql/.s.PGSQL.5432*
+    pg_ctlcluster "$version" main start
+fi
 psql_admin() { su postgres -c "psql -q -v ON_ERROR_STOP=1 -tAc \"$1\""; }
 [ "$(psql_admin "SELECT 1 FROM pg_roles WHERE rolname = 'meldezo'")" = 1 ] || psql_admin "CREATE ROLE meldezo LOGIN PASSWORD 'meldezo'"
 [ "$(psql_admin "SELECT 1 FROM pg_database WHERE datname = 'meldezo_center'")" = 1 ] || psql_admin "CREATE DATABASE meldezo_center OWNER meldezo"
