@@ -1,6 +1,8 @@
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
+using AgileLabs;
 using AgileLabs.AgileLabContexts;
+using AgileLabs.WorkContexts.WorkContextProperties;
 using IxvaVel.Authentications;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -84,6 +86,20 @@ public class AuthenticationTests
         using var scope = Context.CreateScopeWithWorkContext();
 
         Assert.Equal("未认证", Assert.Throws<Exception>(() => scope.WorkContext.GetAccountId()).Message);
+    }
+
+    [Fact]
+    public async Task Mem_cache_forgets_a_failed_session_lookup_after_a_second()
+    {
+        var ssid = Guid.NewGuid().ToString("N");
+        using var scope = Context.CreateScopeWithWorkContext();
+        ((IWorkContextCoreSetter)scope.WorkContext).SetIdentity(new WorkContextIdentityInfo { Ssid = ssid });
+
+        await Assert.ThrowsAsync<Exception>(() => scope.WorkContext.GetLoginUserFromMemCache());
+        var (_, accountId) = await _host.CreateSessionAsync(DateTime.Now.AddHours(1), ssid: ssid);
+        await Task.Delay(1500);
+
+        Assert.Equal(accountId, (await scope.WorkContext.GetLoginUserFromMemCache()).AccountId);
     }
 }
 

@@ -53,9 +53,9 @@ public abstract class HostFixture : IAsyncLifetime
     /// <summary>
     /// A session and its account, written to Redis the way the login service writes them.
     /// </summary>
-    public async Task<(string Ssid, long AccountId)> CreateSessionAsync(DateTime expireTime, string accountType = "Tenant")
+    public async Task<(string Ssid, long AccountId)> CreateSessionAsync(DateTime expireTime, string accountType = "Tenant", string? ssid = null)
     {
-        var ssid = Guid.NewGuid().ToString("N");
+        ssid ??= Guid.NewGuid().ToString("N");
         var accountId = Random.Shared.NextInt64(1, long.MaxValue);
         var redis = App.Services.GetRequiredService<IConnectionMultiplexer>().GetDatabase();
         await redis.StringSetAsync($"loginsession:{ssid}", JsonConvert.SerializeObject(new { SessionKey = ssid, AccountId = accountId, AccountType = accountType, Ttid = $"t{accountId}", TenantId = 7, ExpireTime = expireTime }), TimeSpan.FromMinutes(10));

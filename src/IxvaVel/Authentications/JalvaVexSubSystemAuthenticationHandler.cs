@@ -84,7 +84,8 @@ public class JalvaVexSubSystemAuthenticationHandler : AuthenticationHandler<Jalv
                     {
                         _logger.LogInformation("尝试Query中的AccessCode认证");
                         await TryUseAccessToken(workContext);
-                        exceptions.Clear();
+                        // 只有认证成功才清除之前的异常, 未提供凭据时保留Header的认证错误
+                        if (workContext.Identity.IsAuthenticated) exceptions.Clear();
                     }
                     catch (Exception ex)
                     {
@@ -100,7 +101,7 @@ public class JalvaVexSubSystemAuthenticationHandler : AuthenticationHandler<Jalv
                     {
                         _logger.LogInformation("尝试Cookie中的SSID认证");
                         await TryUseCookie(workContext);
-                        exceptions.Clear();
+                        if (workContext.Identity.IsAuthenticated) exceptions.Clear();
                     }
                     catch (Exception ex)
                     {

@@ -1,6 +1,7 @@
 namespace IxvaVel.Authentications
 {
     using System;
+    using System.Threading;
     using System.Threading.Tasks;
     using AgileLabs;
     using AgileLabs.WorkContexts;
@@ -9,6 +10,7 @@ namespace IxvaVel.Authentications
     using Microsoft.Extensions.Caching.Memory;
     using Microsoft.Extensions.DependencyInjection;
     using Microsoft.Extensions.Logging;
+    using Microsoft.Extensions.Primitives;
     using IxvaVel.Authentications.Models;
     using IxvaVel.Caching;
 
@@ -115,21 +117,28 @@ namespace IxvaVel.Authentications
             // until the entry expires.
             return cache.GetOrCreate("usr:ssid-"+ssid, async entry =>
             {
-                // The lookup throws rather than returning null, so the null branch below is only
-                // reached if the session cache service returns null account data without throwing.
-                var usr = await GetUserBySsidFromRedisAsync(ssid);
-                if(usr != null)
+                // The entry is committed when this factory returns its Task, at the first await, so
+                // the expirations are set before it: found users stay cached while requested at
+                // least every 30 seconds, but never longer than 2 minutes overall.
+                entry.SlidingExpiration = TimeSpan.FromSeconds(30);
+                entry.AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(2);
+                var miss = new CancellationTokenSource();
+                entry.AddExpirationToken(new CancellationChangeToken(miss.Token));
+                AccountInfo usr = null;
+                try
                 {
-                    // Found users stay cached while requested at least every 30 seconds, but never
-                    // longer than 2 minutes overall.
-                    entry.SlidingExpiration = TimeSpan.FromSeconds(30);
-                    entry.AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(2);
+                    // The lookup throws rather than returning null, so usr is null below when it
+                    // failed, or if the session cache service returns null account data without throwing.
+                    usr = await GetUserBySsidFromRedisAsync(ssid);
                 }
-                else
+                finally
                 {
-                    // Misses are kept for 1 second only, so a session created just after a miss is
-                    // seen almost at once.
-                    entry.AbsoluteExpirationRelativeToNow = TimeSpan.FromSeconds(1);
+                    if(usr == null)
+                    {
+                        // Misses are kept for 1 second only, so a session created just after a miss is
+                        // seen almost at once.
+                        miss.CancelAfter(TimeSpan.FromSeconds(1));
+                    }
                 }
                 return usr;
             });
