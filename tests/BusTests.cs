@@ -1,7 +1,11 @@
 using System.Collections.Concurrent;
 using AgileLabs;
+using AgileLabs.Caching.Redis;
 using IxvaVel.Buses.Commands;
 using IxvaVel.Buses.Events;
+using MeldeZo.Central.ServiceHost.MessageConsumers.ScheduleTasks;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -42,20 +46,55 @@ public class FirstProbeSubscriber : IDomainEventSubscriber<ProbeEvent>, IScoped
     }
 }
 
+/// <summary>
+/// Awaits I/O, then uses its scope.
+/// </summary>
 public class SecondProbeSubscriber : IDomainEventSubscriber<ProbeEvent>, IScoped
 {
     public static readonly ConcurrentBag<Guid> Handled = new();
+    private readonly IServiceProvider _services;
 
-    public Task Handle(ProbeEvent domainEvent)
+    public SecondProbeSubscriber(IServiceProvider services)
     {
+        _services = services;
+    }
+
+    public async Task Handle(ProbeEvent domainEvent)
+    {
+        await Task.Delay(100);
+        _services.GetRequiredService<IWorkContextCore>();
         Handled.Add(domainEvent.EventId);
-        return Task.CompletedTask;
     }
 }
 
 public class ThrowingProbeSubscriber : IDomainEventSubscriber<FailingProbeEvent>, IScoped
 {
     public Task Handle(FailingProbeEvent domainEvent) => throw new InvalidOperationException("probe subscriber failed");
+}
+
+public class LateThrowingProbeSubscriber : IDomainEventSubscriber<FailingProbeEvent>, IScoped
+{
+    public async Task Handle(FailingProbeEvent domainEvent)
+    {
+        await Task.Delay(100);
+        throw new InvalidOperationException("late probe failure");
+    }
+}
+
+public class FlakyProbeTask : TaskBase
+{
+    public int Runs;
+
+    public FlakyProbeTask(IRedisClient redisClient) : base(redisClient, NullLogger.Instance)
+    {
+    }
+
+    protected override int RunPeriosInSeconds { get; set; } = 1;
+
+    protected override Task RunTask(IWorkContextCore workContextCore, TaskProcessResult processResult)
+    {
+        return Interlocked.Increment(ref Runs) == 1 ? throw new InvalidOperationException("first run fails") : Task.CompletedTask;
+    }
 }
 
 [Collection(nameof(ProductionHost))]
@@ -124,13 +163,15 @@ public class BusTests
 
         Assert.Equal("Failed", row["handle_result"]);
         Assert.Contains("probe subscriber failed", (string?)row["result_message"]);
+        Assert.Contains("late probe failure", (string?)row["result_message"]);
     }
 
     [Theory]
-    [InlineData("{\"Id\":1}", "{\"Id\":1}")]
-    [InlineData("\"plain text\"", null)]
-    [InlineData("\"big\"", null)]
-    public async Task Error_record_published_directly_is_stored_with_its_fields(string orignalMessage, string? stored)
+    [InlineData("{\"Id\":1}", "{\"Id\":1}", "{\"Message\":\"boom\"}", "{\"Message\":\"boom\"}")]
+    [InlineData("\"plain text\"", null, "{\"Message\":\"boom\"}", "{\"Message\":\"boom\"}")]
+    [InlineData("\"big\"", null, "{\"Message\":\"boom\"}", "{\"Message\":\"boom\"}")]
+    [InlineData("{\"Id\":1}", "{\"Id\":1}", "\"boom\"", "{\"exceptionToken\":\"boom\"}")]
+    public async Task Error_record_published_directly_is_stored_with_its_fields(string orignalMessage, string? stored, string exception, string storedException)
     {
         var routingKey = "probe." + Guid.NewGuid().ToString("N");
         if (orignalMessage == "\"big\"")
@@ -138,13 +179,27 @@ public class BusTests
             orignalMessage = $"[\"{new string('x', 5242880)}\"]";
         }
 
-        await _host.PublishAsync("ex_consumererrors", routingKey, $"{{\"RoutingKey\":\"{routingKey}\",\"Exchange\":\"ex_default\",\"OrignalMessage\":{orignalMessage},\"Exception\":{{\"Message\":\"boom\"}},\"ProcessTimes\":3,\"CanRetry\":0,\"Logged\":\"2026-01-02T03:04:05\"}}");
+        await _host.PublishAsync("ex_consumererrors", routingKey, $"{{\"RoutingKey\":\"{routingKey}\",\"Exchange\":\"ex_default\",\"OrignalMessage\":{orignalMessage},\"Exception\":{exception},\"ProcessTimes\":3,\"CanRetry\":0,\"Logged\":\"2026-01-02T03:04:05\"}}");
         var row = await _host.WaitForRowAsync(ErrorSql, routingKey);
 
         Assert.Equal(stored, row["orignal_message"]);
-        Assert.Equal("boom", (string?)Newtonsoft.Json.Linq.JObject.Parse((string)row["exception"]!)["Message"]);
+        Assert.True(Newtonsoft.Json.Linq.JToken.DeepEquals(Newtonsoft.Json.Linq.JToken.Parse(storedException), Newtonsoft.Json.Linq.JToken.Parse((string)row["exception"]!)));
         Assert.Equal(3, row["process_times"]);
         Assert.Equal(0, row["can_retry"]);
         Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 5), row["logged"]);
+    }
+
+    [Fact]
+    public async Task Schedule_task_runs_again_after_a_failed_run()
+    {
+        var task = new FlakyProbeTask(_host.App.Services.GetRequiredService<IRedisClient>());
+
+        await task.StartAsync(CancellationToken.None);
+        for (var waited = 0; task.Runs < 2 && waited < 50; waited++)
+        {
+            await Task.Delay(200);
+        }
+
+        Assert.True(task.Runs >= 2);
     }
 }

@@ -45,7 +45,7 @@ public abstract class CommandConsumer : AgileLabsMessageConsumer
         // 取前三段routing key, 作为当前处理Command的类型
         var eventTypeKey = string.Join(".", e.RoutingKey.Split('.').Take(3));
         // 取routing key并去掉前三段routing key
-        var eventDetailKey = e.RoutingKey.Substring(eventTypeKey.Length + 1);
+        var eventDetailKey = e.RoutingKey.Length > eventTypeKey.Length ? e.RoutingKey.Substring(eventTypeKey.Length + 1) : string.Empty;
 
         _logger.LogTrace("收到Command: " + eventDetailKey + " 并开始处理");
 

@@ -46,7 +46,8 @@ public class ErrorMessageConsumer : AgileLabsMessageConsumer
         // Only a non-empty object or array counts as an original message; a scalar or empty value
         // has no child values and yields null.
         var orignalMessageJObject = errorMessageObject.ContainsKey("OrignalMessage") && errorMessageObject["OrignalMessage"].HasValues ? JsonConvert.SerializeObject(errorMessageObject["OrignalMessage"]) : null;
-        var exceptionToken = (errorMessageObject.ContainsKey("Exception") && errorMessageObject["Exception"].HasValues) ? errorMessageObject["Exception"] : null;
+        // The exception is kept when it is a non-empty object or array, or a non-null scalar.
+        var exceptionToken = (errorMessageObject.ContainsKey("Exception") && (errorMessageObject["Exception"].HasValues || errorMessageObject["Exception"] is JValue { Type: not JTokenType.Null })) ? errorMessageObject["Exception"] : null;
 
         var consumerErrorMessage = new ConsumerErrorMessage()
         {

@@ -39,7 +39,7 @@ public abstract class DomainEventConsumer : AgileLabsMessageConsumer
         // "Order.Created".
         var eventTypeCode = string.Join(".", e.RoutingKey.Split('.').Take(3));
 
-        var eventTypeKey = e.RoutingKey.Substring(eventTypeCode.Length + 1);
+        var eventTypeKey = e.RoutingKey.Length > eventTypeCode.Length ? e.RoutingKey.Substring(eventTypeCode.Length + 1) : string.Empty;
 
         // A routing key such as "demo.sales.event." leaves an empty key and is rejected.
         if (string.IsNullOrWhiteSpace(eventTypeKey))
@@ -88,8 +88,13 @@ public abstract class DomainEventConsumer : AgileLabsMessageConsumer
 
             foreach (var eventSubscriber in eventSubscribers)
             {
+                tasks.Add(HandleAsync(eventSubscriber));
+            }
+
+            async Task HandleAsync(Type eventSubscriber)
+            {
                 // Each subscriber is resolved in its own scope, so scoped services are not shared
-                // between handlers.
+                // between handlers; the scope ends when its handler's task does.
                 using (var workContextScope = serviceProvider.CreateScopeWithWorkContext())
                 {
                     try
@@ -101,29 +106,47 @@ public abstract class DomainEventConsumer : AgileLabsMessageConsumer
                         var methodTask = (Task)eventSubscriber.GetMethod("Handle", new Type[] { eventType })
                             .Invoke(eventHandler, new object[] { eventPayload });
 
-                        tasks.Add(methodTask);
+                        await methodTask;
                     }
                     catch (Exception ex)
                     {
-                        // This is caught per subscriber so the rest still run. Each message
-                        // becomes one entry of the JSON array stored as ResultMessage.
+                        // This is caught per subscriber, also when its task faults, so the rest
+                        // still run. Each message becomes one entry of the JSON array stored as
+                        // ResultMessage.
                         var error = $"Event:{eventType.Name}#{eventPayload?.EventId.ToString() ?? "NOEVENTID"}的订阅方{eventSubscriber.Name}处理中出现异常, 其他订阅者继续执行, {ex.FullMessage()}";
 
-                        errors.Add(error);
+                        lock (errors)
+                        {
+                            errors.Add(error);
+                        }
 
                         _logger.LogError(ex, error);
                     }
                 }
             }
 
-            // Blocks for up to five minutes for all started handler tasks.
-            Task.WaitAll(tasks.ToArray(), TimeSpan.FromMinutes(5));
-
-            if (errors.Any())
+            // Waits up to five minutes for all started handler tasks; handlers still running then
+            // count as an error.
+            try
             {
-                messageHandlerResult.HandleResult = HandleResultEnum.Failed;
+                await Task.WhenAll(tasks).WaitAsync(TimeSpan.FromMinutes(5));
+            }
+            catch (TimeoutException)
+            {
+                lock (errors)
+                {
+                    errors.Add($"Event:{eventType.Name}#{eventPayload.EventId}的订阅方5分钟内未处理完成");
+                }
+            }
 
-                messageHandlerResult.ResultMessage = JsonConvert.SerializeObject(errors);
+            lock (errors)
+            {
+                if (errors.Any())
+                {
+                    messageHandlerResult.HandleResult = HandleResultEnum.Failed;
+
+                    messageHandlerResult.ResultMessage = JsonConvert.SerializeObject(errors);
+                }
             }
         }
 

@@ -72,39 +72,48 @@ public abstract class TaskBase : IHostedService
         var processResult = new TaskProcessResult();
         while (true)
         {
-            await Task.Delay(1000);
-            count++;
-            // Counts one-second ticks, so 60 means a run about every 60 seconds;
-            // IgnoreWaitAndContinue from the last run skips the wait.
-            if (count < RunPeriosInSeconds && !processResult.IgnoreWaitAndContinue)
-                continue;
-
-            count = 0;
-
-            // Another holder has the lock, so this round is skipped and a full period is waited
-            // again.
-            if (!await GetLocker().ConfigureAwait(false))
-                continue;
-
-            object error = null;
+            // A failed round, of the task or of Redis, is logged and the loop goes on, so one
+            // failure does not end the schedule on this host.
             try
             {
-                using (var workContextScope = Context.CreateScopeWithWorkContext())
+                await Task.Delay(1000);
+                count++;
+                // Counts one-second ticks, so 60 means a run about every 60 seconds;
+                // IgnoreWaitAndContinue from the last run skips the wait.
+                if (count < RunPeriosInSeconds && !processResult.IgnoreWaitAndContinue)
+                    continue;
+
+                count = 0;
+
+                // Another holder has the lock, so this round is skipped and a full period is waited
+                // again.
+                if (!await GetLocker().ConfigureAwait(false))
+                    continue;
+
+                object error = null;
+                try
                 {
-                    processResult = new TaskProcessResult();
-                    await RunTask(workContextScope.WorkContext, processResult).ConfigureAwait(false);
+                    using (var workContextScope = Context.CreateScopeWithWorkContext())
+                    {
+                        processResult = new TaskProcessResult();
+                        await RunTask(workContextScope.WorkContext, processResult).ConfigureAwait(false);
+                    }
                 }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+
+                // Released before rethrowing so a failed run does not hold the lock until expiry.
+                await (ReleaseLocker().ConfigureAwait(false));
+
+                if (error != null)
+                    ExceptionDispatchInfo.Capture((Exception)error).Throw();
             }
             catch (Exception ex)
             {
-                error = ex;
+                _logger.LogError(ex, "Task round failed");
             }
-
-            // Released before rethrowing so a failed run does not hold the lock until expiry.
-            await (ReleaseLocker().ConfigureAwait(false));
-
-            if (error != null)
-                ExceptionDispatchInfo.Capture((Exception)error).Throw();
         }
     }
 
