@@ -29,7 +29,7 @@ public abstract class DomainEventConsumer : AgileLabsMessageConsumer
     public DomainEventConsumer(DefaultMessageConnectionSetting connectionSetting,
         Microsoft.Extensions.Logging.ILogger logger, EventHandlerMappingManager eventHandlerMappingManager,
         IHostApplicationLifetime applicationLifetime, IServiceProvider serviceProvider) : base(connectionSetting, logger,
-        applicationLifetime, (IServiceProvider)serviceProvider, (ushort)1000)
+        applicationLifetime, serviceProvider, 1000)
     {
         _eventHandlerMappingManager = eventHandlerMappingManager ?? throw new ArgumentNullException(nameof(eventHandlerMappingManager));
     }

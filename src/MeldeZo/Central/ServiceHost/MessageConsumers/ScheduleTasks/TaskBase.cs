@@ -90,7 +90,7 @@ public abstract class TaskBase : IHostedService
                 if (!await GetLocker().ConfigureAwait(false))
                     continue;
 
-                object error = null;
+                Exception error = null;
                 try
                 {
                     using (var workContextScope = Context.CreateScopeWithWorkContext())
@@ -105,10 +105,10 @@ public abstract class TaskBase : IHostedService
                 }
 
                 // Released before rethrowing so a failed run does not hold the lock until expiry.
-                await (ReleaseLocker().ConfigureAwait(false));
+                await ReleaseLocker().ConfigureAwait(false);
 
                 if (error != null)
-                    ExceptionDispatchInfo.Capture((Exception)error).Throw();
+                    ExceptionDispatchInfo.Capture(error).Throw();
             }
             catch (Exception ex)
             {
