@@ -329,11 +329,11 @@ public class JalvaVexSubSystemAuthenticationHandler : AuthenticationHandler<Jalv
         }, Context);
 
         // 关键点: 只有当(1.使用原生定制好的) ControllerBase调用函数:Forbid 的时候 Properties中才会有数据,不然Properties永远是空的, Forbid方法
-        var _result = await HandleAuthenticateOnceSafeAsync();
+        var authenticateResult = await HandleAuthenticateOnceSafeAsync();
         var sessionService = serviceProvider.GetRequiredService<IRequestSession>();
-        if (_result.Failure != null)
+        if (authenticateResult.Failure != null)
         {
-            var exception = _result.Failure;
+            var exception = authenticateResult.Failure;
 
             // 访问接口需要授权
             var msg = new EnvelopMessage<object>(new
@@ -345,8 +345,8 @@ public class JalvaVexSubSystemAuthenticationHandler : AuthenticationHandler<Jalv
             {
                 Tid = sessionService.Tid
             };
-            var scheme = _result.Failure.Message;
-            switch (scheme)
+            var failureMessage = authenticateResult.Failure.Message;
+            switch (failureMessage)
             {
                 case "token_not_exists":
                 {
@@ -378,21 +378,21 @@ public class JalvaVexSubSystemAuthenticationHandler : AuthenticationHandler<Jalv
 
                 default:
                 {
-                    if (scheme.StartsWith("IDX10223"))
+                    if (failureMessage.StartsWith("IDX10223"))
                     {
                         msg.Code = (int)ApiStatusCode.TokenExpiredOrNotEffective;
                         msg.ErrMsg = "Token过期, 请重新登录";
                     }
                     // 存在但异常的
-                    else if (scheme.StartsWith("IDX"))
+                    else if (failureMessage.StartsWith("IDX"))
                     {
                         msg.Code = (int)ApiStatusCode.TokenExceptionUnclear;
-                        msg.ErrMsg = $"不明确的Token问题, 代码{scheme.Substring(0, 8)}";
+                        msg.ErrMsg = $"不明确的Token问题, 代码{failureMessage.Substring(0, 8)}";
                     }
-                    else if (scheme.IsNullOrWhitespace() == false)
+                    else if (failureMessage.IsNullOrWhitespace() == false)
                     {
                         msg.Code = (int)ApiStatusCode.ExceptionUnclear;
-                        msg.ErrMsg = $"不明确的Token问题, 错误信息:{scheme}";
+                        msg.ErrMsg = $"不明确的Token问题, 错误信息:{failureMessage}";
                     }
                     break;
                 }

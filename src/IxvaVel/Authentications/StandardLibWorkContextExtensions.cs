@@ -109,9 +109,9 @@ namespace IxvaVel.Authentications
             }
         }
 
-        private static Task<AccountInfo> GetUserBySsidFromMemoryCacheAsync(IServiceProvider serviceProviderk, string ssid)
+        private static Task<AccountInfo> GetUserBySsidFromMemoryCacheAsync(IServiceProvider serviceProvider, string ssid)
         {
-            var cache = serviceProviderk.GetRequiredService<IMemoryCache>();
+            var cache = serviceProvider.GetRequiredService<IMemoryCache>();
             // The cache stores the Task itself, so concurrent callers for the same ssid share one
             // lookup; a faulted Task is cached too, and its exception is rethrown to each awaiter
             // until the entry expires.

@@ -115,9 +115,9 @@ namespace IxvaVel.DbUtils
                     {
                         try
                         {
-                            var _result = await _dbConectionStringProvider.GetTenantSubSystemConnectionString(this._workContext.Tenant.TenantId, currentSubSystem);
+                            var result = await _dbConectionStringProvider.GetTenantSubSystemConnectionString(this._workContext.Tenant.TenantId, currentSubSystem);
                             entry.AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(2);
-                            return _result;
+                            return result;
                         }
                         catch (System.Exception ex)
                         {

@@ -40,11 +40,11 @@ namespace IxvaVel.GlobalWebApis
             }
             // For an enum, the public static fields are exactly its members; the instance field
             // holding the value is excluded.
-            var enumfiles = enumType.GetFields(BindingFlags.Static |
+            var enumFields = enumType.GetFields(BindingFlags.Static |
                                                     BindingFlags.Public |
                                                     BindingFlags.FlattenHierarchy);
 
-            var result = enumfiles.Select(item =>
+            var result = enumFields.Select(item =>
             {
                 var desc = item.GetCustomAttribute<DescriptionAttribute>();
                 // This unboxing cast only succeeds for enums whose underlying type is int; other
@@ -78,11 +78,11 @@ namespace IxvaVel.GlobalWebApis
                 return null;
             }
 
-            var enumfiles = enumType.GetFields(BindingFlags.Static |
+            var enumFields = enumType.GetFields(BindingFlags.Static |
                                                     BindingFlags.Public |
                                                     BindingFlags.FlattenHierarchy);
 
-            var result = enumfiles.Select(item =>
+            var result = enumFields.Select(item =>
             {
                 var desc = item.GetCustomAttribute<DescriptionAttribute>();
                 var val = (int)item.GetValue(null);

@@ -43,23 +43,23 @@ public abstract class CommandConsumer : AgileLabsMessageConsumer
     protected override async Task ConsumerAsync(BasicDeliverEventArgs e, string bodyMessage, IWorkContextCore workContext)
     {
         // 取前三段routing key, 作为当前处理Command的类型
-        var eventTypeKey = string.Join(".", e.RoutingKey.Split('.').Take(3));
+        var commandTypeCode = string.Join(".", e.RoutingKey.Split('.').Take(3));
         // 取routing key并去掉前三段routing key
-        var eventDetailKey = e.RoutingKey.Length > eventTypeKey.Length ? e.RoutingKey.Substring(eventTypeKey.Length + 1) : string.Empty;
+        var commandTypeKey = e.RoutingKey.Length > commandTypeCode.Length ? e.RoutingKey.Substring(commandTypeCode.Length + 1) : string.Empty;
 
-        _logger.LogTrace("收到Command: " + eventDetailKey + " 并开始处理");
+        _logger.LogTrace("收到Command: " + commandTypeKey + " 并开始处理");
 
-        if (string.IsNullOrWhiteSpace(eventDetailKey))
+        if (string.IsNullOrWhiteSpace(commandTypeKey))
         {
             throw new ApiException("", $"无法根据RoutingKey识别当前消息, RoutingKey:[{e.RoutingKey}]");
         }
 
         // Keys are matched against lower-cased full type names, so the routing key tail has to be
         // lower case.
-        var commandType = CommandHandlerManager.GetCommandType(eventDetailKey);
+        var commandType = CommandHandlerManager.GetCommandType(commandTypeKey);
         if (commandType == null)
         {
-            throw new ApiException("", $"未找到CommandType:[{eventDetailKey}]");
+            throw new ApiException("", $"未找到CommandType:[{commandTypeKey}]");
         }
         var commandObject = JsonConvert.DeserializeObject(bodyMessage, commandType) ?? throw new ApiException("", $"Command实体反序列化失败, CommandType:[{commandType.FullName}]");
 
@@ -67,7 +67,7 @@ public abstract class CommandConsumer : AgileLabsMessageConsumer
         {
             throw new ApiException("", $"Command实体反序列化失败, CommandType:[{commandType.FullName}]");
         }
-        var processorType = CommandHandlerManager.GetCommandProcessorType(eventDetailKey);
+        var processorType = CommandHandlerManager.GetCommandProcessorType(commandTypeKey);
         if (processorType == null)
         {
             throw new ApiException("", $"未找到Command:[{commandType.FullName}]对应的CommandProcssorType");

@@ -40,12 +40,12 @@ public class ErrorMessageConsumer : AgileLabsMessageConsumer
     /// </summary>
     protected override bool MoveToErrorQueueWhenErrorOccured => false;
     protected override async Task ConsumerAsync(BasicDeliverEventArgs e, string bodyMessage
-    , IWorkContextCore serviceProvider)
+    , IWorkContextCore workContext)
     {
         var errorMessageObject = JObject.Parse(bodyMessage) ?? throw new NullReferenceException("errorMessageObject不能为null");
         // Only a non-empty object or array counts as an original message; a scalar or empty value
         // has no child values and yields null.
-        var orignalMessageJObject = errorMessageObject.ContainsKey("OrignalMessage") && errorMessageObject["OrignalMessage"].HasValues ? JsonConvert.SerializeObject(errorMessageObject["OrignalMessage"]) : null;
+        var orignalMessageJson = errorMessageObject.ContainsKey("OrignalMessage") && errorMessageObject["OrignalMessage"].HasValues ? JsonConvert.SerializeObject(errorMessageObject["OrignalMessage"]) : null;
         // The exception is kept when it is a non-empty object or array, or a non-null scalar.
         var exceptionToken = (errorMessageObject.ContainsKey("Exception") && (errorMessageObject["Exception"].HasValues || errorMessageObject["Exception"] is JValue { Type: not JTokenType.Null })) ? errorMessageObject["Exception"] : null;
 
@@ -86,9 +86,9 @@ public class ErrorMessageConsumer : AgileLabsMessageConsumer
             consumerErrorMessage.CanRetry = canRetryInt;
         }
         // The original message is dropped, not truncated, when it reaches the size limit.
-        if (orignalMessageJObject.IsNotNullOrWhitespace() && orignalMessageJObject?.Length < _maxDocumentLength)
+        if (orignalMessageJson.IsNotNullOrWhitespace() && orignalMessageJson?.Length < _maxDocumentLength)
         {
-            consumerErrorMessage.OrignalMessage = orignalMessageJObject;
+            consumerErrorMessage.OrignalMessage = orignalMessageJson;
         }
 
         if (DateTime.TryParse(errorMessageObject["Logged"]?.ToString(), out var loggedTime))
@@ -96,7 +96,7 @@ public class ErrorMessageConsumer : AgileLabsMessageConsumer
             consumerErrorMessage.Logged = loggedTime;
         }
 
-        var messageBusStore = serviceProvider.Resolve<IMessageBusStore>();
+        var messageBusStore = workContext.Resolve<IMessageBusStore>();
         // A failed store write is only logged, so the delivery still counts as consumed and the
         // error record is lost.
         if (messageBusStore != null)

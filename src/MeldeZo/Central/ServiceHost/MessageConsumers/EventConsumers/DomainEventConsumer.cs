@@ -33,7 +33,7 @@ public abstract class DomainEventConsumer : AgileLabsMessageConsumer
     {
         _eventHandlerMappingManager = eventHandlerMappingManager ?? throw new ArgumentNullException(nameof(eventHandlerMappingManager));
     }
-    protected override async Task ConsumerAsync(BasicDeliverEventArgs e, string bodyMessage, IWorkContextCore serviceProvider)
+    protected override async Task ConsumerAsync(BasicDeliverEventArgs e, string bodyMessage, IWorkContextCore workContext)
     {
         // For "demo.sales.event.Order.Created" the prefix is "demo.sales.event" and the key is
         // "Order.Created".
@@ -95,7 +95,7 @@ public abstract class DomainEventConsumer : AgileLabsMessageConsumer
             {
                 // Each subscriber is resolved in its own scope, so scoped services are not shared
                 // between handlers; the scope ends when its handler's task does.
-                using (var workContextScope = serviceProvider.CreateScopeWithWorkContext())
+                using (var workContextScope = workContext.CreateScopeWithWorkContext())
                 {
                     try
                     {
@@ -151,7 +151,7 @@ public abstract class DomainEventConsumer : AgileLabsMessageConsumer
         }
 
         // Resolved after the handlers run, so a missing store throws before any result is saved.
-        var messageStore = serviceProvider.Resolve<IMessageBusStore>();
+        var messageStore = workContext.Resolve<IMessageBusStore>();
 
         if (messageStore == null)
         {
