@@ -22,12 +22,12 @@ namespace IxvaVel
             // sign-in all go through the handler registered on the next call under the same name.
             services.AddAuthentication(options =>
             {
-                options.DefaultAuthenticateScheme = "JalvaVexSubSystemAuth";
-                options.DefaultScheme = "JalvaVexSubSystemAuth";
-                options.DefaultSignInScheme = "JalvaVexSubSystemAuth";
-                options.DefaultChallengeScheme = "JalvaVexSubSystemAuth";
+                options.DefaultAuthenticateScheme = JalvaVexSubSystemAuthenticationOptions.Scheme;
+                options.DefaultScheme = JalvaVexSubSystemAuthenticationOptions.Scheme;
+                options.DefaultSignInScheme = JalvaVexSubSystemAuthenticationOptions.Scheme;
+                options.DefaultChallengeScheme = JalvaVexSubSystemAuthenticationOptions.Scheme;
             })
-            .SubsystemAuthentication("JalvaVexSubSystemAuth");
+            .SubsystemAuthentication(JalvaVexSubSystemAuthenticationOptions.Scheme);
         }
     }
 }

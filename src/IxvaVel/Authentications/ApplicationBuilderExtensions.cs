@@ -19,7 +19,7 @@ namespace IxvaVel.Authentications
     {
         #region Simple methods to add the scheme
         #nullable disable
-        public static AuthenticationBuilder SubsystemAuthentication(this AuthenticationBuilder builder, string authenticationScheme = "JalvaVexSubSystemAuth", Action<JalvaVexSubSystemAuthenticationOptions> configureOptions = null) => SubsystemAuthentication(builder, authenticationScheme, null, configureOptions);
+        public static AuthenticationBuilder SubsystemAuthentication(this AuthenticationBuilder builder, string authenticationScheme = JalvaVexSubSystemAuthenticationOptions.Scheme, Action<JalvaVexSubSystemAuthenticationOptions> configureOptions = null) => SubsystemAuthentication(builder, authenticationScheme, null, configureOptions);
         /// <summary>
         /// The options are registered both through Configure under the scheme name and through
         /// AddScheme, so configureOptions runs twice for that named options instance.

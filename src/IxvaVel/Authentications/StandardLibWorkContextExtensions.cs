@@ -35,7 +35,7 @@ namespace IxvaVel.Authentications
         {
             // Reads the account stored under "LU" by SetWorkContextIdentity; returns null if
             // absent or of another type.
-            return workContext.GetItemValue<IxvaVel.Authentications.Models.AccountInfo>("LU");
+            return workContext.GetItemValue<IxvaVel.Authentications.Models.AccountInfo>(WorkContextItemsKeys.LU);
         }
         
         /// <summary>

@@ -3,7 +3,7 @@ namespace IxvaVel.Authentications
     public class WorkContextItemsKeys
     {
         /// <summary>
-        /// Same key that GetLoginAccount reads as a literal; both must stay equal.
+        /// The key of the signed-in account, written by SetWorkContextIdentity and read by GetLoginAccount.
         /// </summary>
         public const string LU = "LU";
     }

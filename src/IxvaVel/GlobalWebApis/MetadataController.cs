@@ -8,6 +8,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using IxvaVel.ApiDocs;
 using IxvaVel.AspNet;
 using IxvaVel.WorkContexts;
 
@@ -18,7 +19,7 @@ namespace IxvaVel.GlobalWebApis
     /// </summary>
     [Route("api/metadata")]
     [ApiController]
-    [ApiExplorerSettings(GroupName = "WebApi")]
+    [ApiExplorerSettings(GroupName = ControllerGroupNames.WebApi)]
     [ApiVersion("1.0")]
     [AllowAnonymous]
     public class MetadataController : MeldeZoControllerBase
