@@ -26,8 +26,7 @@ namespace IxvaVel.Authentications
             }
             
             var ssid = workContext.Identity.Ssid;
-            var usr = await GetUserBySsidFromMemoryCacheAsync(workContext.ServiceProvider, ssid);
-            return usr;
+            return await GetUserBySsidFromMemoryCacheAsync(workContext.ServiceProvider, ssid);
         }
         
 
@@ -181,8 +180,7 @@ namespace IxvaVel.Authentications
             // not come from the root provider.
             using var scope = currentWorkContext.CreateScopeWithWorkContext();
             var deviceSessionGetService = scope.WorkContext.Resolve<IDeviceSessionGetService>();
-            var deviceSession = await deviceSessionGetService.GetDeviceSessionAsync(ssid);
-            return deviceSession;
+            return await deviceSessionGetService.GetDeviceSessionAsync(ssid);
         }
 
         private static async Task<AccountInfo> GetAccountFromDbAsync(long accountId)
@@ -191,8 +189,7 @@ namespace IxvaVel.Authentications
 
             using var scope = currentWorkContext.CreateScopeWithWorkContext();
             var deviceSessionGetService = scope.WorkContext.Resolve<IDeviceSessionGetService>();
-            var account = await deviceSessionGetService.GetAccountAsync(accountId);
-            return account;
+            return await deviceSessionGetService.GetAccountAsync(accountId);
         }
     }
 }

@@ -104,8 +104,7 @@ namespace IxvaVel.GlobalWebApis
             }
             // The first service that recognises the name wins, so registration order decides
             // between services that claim the same name.
-            var enumType = services.Select(s => s.GetEnumType(enumTypeName)).Where(i => i != null).FirstOrDefault();
-            return enumType;
+            return services.Select(s => s.GetEnumType(enumTypeName)).Where(i => i != null).FirstOrDefault();
         }
     }
 }

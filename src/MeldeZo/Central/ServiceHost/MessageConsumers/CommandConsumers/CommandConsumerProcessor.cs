@@ -84,18 +84,15 @@ namespace MeldeZo.Central.ServiceHost.MessageConsumers.CommandConsumers
         {
             // The lock expires after 120 seconds; a processor running longer can let a second run
             // take the lock.
-            var commandLocked = await _redisClient.LockTakeAsync($"lock:bizcusm:ltcmd:{CurrentCommand.CommandId}"
+            return await _redisClient.LockTakeAsync($"lock:bizcusm:ltcmd:{CurrentCommand.CommandId}"
             , 1
             , TimeSpan.FromSeconds(120)).ConfigureAwait(false);
-            return commandLocked;
         }
 
         private async Task<bool> ReleaseCommandLocker()
         {
-            var commandLockReleased = await _redisClient.LockReleaseAsync($"lock:bizcusm:ltcmd:{CurrentCommand.CommandId}"
+            return await _redisClient.LockReleaseAsync($"lock:bizcusm:ltcmd:{CurrentCommand.CommandId}"
             , 1).ConfigureAwait(false);
-
-            return commandLockReleased;
         }
     }
 }

@@ -34,25 +34,21 @@ public abstract class TaskBase : IHostedService
 
     private async Task<bool> GetLocker(CancellationToken cancellationToken = default(CancellationToken))
     {
-        var result = await _redisOperationPolicy.ExecuteAsync(async cToken =>
+        return await _redisOperationPolicy.ExecuteAsync(async cToken =>
         {
             // The key is per concrete task type, so every host running this type shares one lock,
             // which expires after 120 seconds if never released.
             return await _redisClient.LockTakeAsync($"{string.Format(_taskSyncLockerNamePattern, GetType().FullName.ToLower())}", 1, TimeSpan.FromSeconds(120))
                 .ConfigureAwait(false);
         }, cancellationToken).ConfigureAwait(false);
-
-        return result;
     }
 
     private async Task<bool> ReleaseLocker(CancellationToken cancellationToken = default(CancellationToken))
     {
-        var result = await _redisOperationPolicy.ExecuteAsync(async cToken =>
+        return await _redisOperationPolicy.ExecuteAsync(async cToken =>
         {
             return await _redisClient.LockReleaseAsync($"{string.Format(_taskSyncLockerNamePattern, GetType().FullName.ToLower())}", 1).ConfigureAwait(false);
         }, cancellationToken).ConfigureAwait(false);
-
-        return result;
     }
 
     public async Task StartAsync(CancellationToken cancellationToken)
