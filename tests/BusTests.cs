@@ -192,7 +192,10 @@ public class BusTests
     [Fact]
     public async Task Schedule_task_runs_again_after_a_failed_run()
     {
-        var task = new FlakyProbeTask(_host.App.Services.GetRequiredService<IRedisClient>());
+        var redisClient = _host.App.Services.GetRequiredService<IRedisClient>();
+        // An earlier test process may have ended while its task held the lock of this type.
+        await redisClient.LockReleaseAsync("lock:bizcusm:task:tasktype:" + typeof(FlakyProbeTask).FullName!.ToLower(), 1);
+        var task = new FlakyProbeTask(redisClient);
 
         await task.StartAsync(CancellationToken.None);
         for (var waited = 0; task.Runs < 2 && waited < 50; waited++)
